@@ -340,7 +340,7 @@ namespace PstViewer.Infrastructure.Reporting
         /// Every field is quoted and inner quotes are doubled, so commas, quotes and line breaks in
         /// a value stay inside one CSV field. Null becomes an empty quoted field.
         /// </summary>
-        private static string Csv(string value) { return "\"" + (value ?? string.Empty).Replace("\"", "\"\"") + "\""; }
+        internal static string Csv(string value) { return "\"" + (value ?? string.Empty).Replace("\"", "\"\"") + "\""; }
 
         private static ExportResult AtomicExport(string outputPath, Action<string> writer)
         {
@@ -401,6 +401,6 @@ namespace PstViewer.Infrastructure.Reporting
             }
         }
 
-        private static string Hash(string path) { using (var sha = SHA256.Create()) using (var stream = File.OpenRead(path)) return string.Concat(sha.ComputeHash(stream).Select(b => b.ToString("x2"))); }
+        internal static string Hash(string path) { using (var sha = SHA256.Create()) using (var stream = File.OpenRead(path)) return string.Concat(sha.ComputeHash(stream).Select(b => b.ToString("x2"))); }
     }
 }

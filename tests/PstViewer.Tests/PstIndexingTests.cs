@@ -51,7 +51,7 @@ namespace PstViewer.Tests
         public async Task AddAndIndexPst_StoresItemRecipientsAndVerifiedAttachments()
         {
             var reports = new List<IndexProgress>();
-            var source = await _service.AddAndIndexPstAsync(Sample("attachAndInline.pst"), new SyncProgress(reports.Add), new ManualResetEventSlim(true), CancellationToken.None);
+            var source = await _service.AddAndIndexPstAsync(Sample("attachAndInline.pst"), new SyncProgress<IndexProgress>(reports.Add), new ManualResetEventSlim(true), CancellationToken.None);
 
             Assert.Equal(("Indexed", 1, 2), (source.IndexStatus, source.MessageCount, source.AttachmentCount));
             Assert.Equal(new CaseFileStore().ComputeSha256(Sample("attachAndInline.pst")), source.WorkingSha256);
@@ -149,12 +149,15 @@ namespace PstViewer.Tests
             Assert.True(_service.DetectReader().IsAvailable);
             Assert.False(new WorkerPstReader(_logger, _root).DetectEnvironment().IsAvailable);
         }
+    }
 
-        private sealed class SyncProgress : IProgress<IndexProgress>
-        {
-            private readonly Action<IndexProgress> _report;
-            public SyncProgress(Action<IndexProgress> report) { _report = report; }
-            public void Report(IndexProgress value) { lock (this) _report(value); }
-        }
+    /// <summary>
+    /// Reports on the reporting thread, so a test sees each report before the next step runs.
+    /// </summary>
+    internal sealed class SyncProgress<T> : IProgress<T>
+    {
+        private readonly Action<T> _report;
+        public SyncProgress(Action<T> report) { _report = report; }
+        public void Report(T value) { lock (this) _report(value); }
     }
 }

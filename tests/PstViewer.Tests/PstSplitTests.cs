@@ -41,14 +41,13 @@ namespace PstViewer.Tests
         public async Task SplitPst_BelowSmallestItem_GivesOnePartAnItemWithItsFolderAndSubject()
         {
             int last = 0;
-            var result = await Split(1, new Progress<IndexProgress>(p => last = Math.Max(last, p.Percent)));
+            var result = await Split(1, new SyncProgress<IndexProgress>(p => last = Math.Max(last, p.Percent)));
 
             Assert.Equal(4, result.MessageCount);
             Assert.Equal(Enumerable.Range(1, 4).Select(n => Path.Combine(_root, "parts1", "dist-list_part" + n + ".pst")), result.OutputFiles);
             string calendarPart = result.OutputFiles.Select(File.ReadAllText).Single(text => text.Contains("Test appointment"));
             Assert.Contains("Folder: Top of Personal Folders/Calendar", calendarPart);
             Assert.Single(calendarPart.Split('\n'), line => line.Contains("Item:"));
-            await Task.Delay(100);
             Assert.Equal(100, last);
         }
 
