@@ -37,7 +37,7 @@ namespace PstViewer.Themes
 
         private static void ApplyPaletteOnly(AppTheme theme)
         {
-            var app = Application.Current;
+            var app = System.Windows.Application.Current;
             // Without a running Application nothing is merged, but callers still update Current.
             if (app is null)
                 return;
@@ -66,7 +66,7 @@ namespace PstViewer.Themes
 
         private static void EnsureStylesMerged()
         {
-            var app = Application.Current;
+            var app = System.Windows.Application.Current;
             if (app is null)
                 return;
 

@@ -1,0 +1,8 @@
+namespace PstViewer.Themes
+{
+    public enum AppTheme
+    {
+        Light,
+        Dark
+    }
+}
