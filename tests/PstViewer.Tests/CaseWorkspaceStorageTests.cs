@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using PstViewer.Application;
 using PstViewer.Contracts;
 using PstViewer.Domain;
-using PstViewer.Infrastructure.Reporting;
 using PstViewer.Infrastructure.Storage;
 using Xunit;
 
@@ -17,23 +16,10 @@ namespace PstViewer.Tests
     /// The storage jobs through CaseWorkspaceService, composed as App composes it; the reader
     /// hands over prepared batches as the indexer does.
     /// </summary>
-    public sealed class CaseWorkspaceStorageTests : IDisposable
+    public sealed class CaseWorkspaceStorageTests : WorkspaceTestBase
     {
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "pstviewer-storage-" + Guid.NewGuid().ToString("N"));
-        private readonly SerilogDiagnosticLogger _logger;
-        private readonly CaseWorkspaceService _service;
-
-        public CaseWorkspaceStorageTests()
+        public CaseWorkspaceStorageTests() : base(new BatchReader())
         {
-            _logger = new SerilogDiagnosticLogger(Path.Combine(_root, "logs"));
-            _service = new CaseWorkspaceService(new CaseFileStore(), new SqliteCaseRepositoryFactory(_logger), new BatchReader(), new CaseReportService(), _logger);
-        }
-
-        public void Dispose()
-        {
-            _service.Dispose();
-            _logger.Dispose();
-            Directory.Delete(_root, true);
         }
 
         private CaseRecord NewCase() { return _service.CreateCase(new NewCaseRequest { Name = "Case: one", Reference = "R-1", OutputBaseFolder = Path.Combine(_root, "cases") }); }

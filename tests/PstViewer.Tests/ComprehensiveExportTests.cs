@@ -5,33 +5,18 @@ using System.Threading;
 using System.Threading.Tasks;
 using PstViewer.Application;
 using PstViewer.Domain;
-using PstViewer.Infrastructure.Pst;
-using PstViewer.Infrastructure.Reporting;
 using PstViewer.Infrastructure.Storage;
 using Xunit;
 
 namespace PstViewer.Tests
 {
-    public sealed class ComprehensiveExportTests : IDisposable
+    public sealed class ComprehensiveExportTests : WorkspaceTestBase
     {
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "pstviewer-export-" + Guid.NewGuid().ToString("N"));
-        private readonly SerilogDiagnosticLogger _logger;
-        private readonly CaseWorkspaceService _service;
-
         public ComprehensiveExportTests()
         {
-            _logger = new SerilogDiagnosticLogger(Path.Combine(_root, "logs"));
-            _service = new CaseWorkspaceService(new CaseFileStore(), new SqliteCaseRepositoryFactory(_logger), new WorkerPstReader(_logger, AppContext.BaseDirectory), new CaseReportService(), _logger, null, new ComprehensiveExportService());
             _service.CreateCase(new NewCaseRequest { Name = "Export case", Reference = "EX-1", OutputBaseFolder = _root });
             _service.AddAndIndexPstAsync(PstIndexingTests.Sample("attachAndInline.pst"), null, null, CancellationToken.None).GetAwaiter().GetResult();
             _service.AddAndIndexPstAsync(PstIndexingTests.Sample("msgInMsg.pst"), null, null, CancellationToken.None).GetAwaiter().GetResult();
-        }
-
-        public void Dispose()
-        {
-            _service.Dispose();
-            _logger.Dispose();
-            Directory.Delete(_root, true);
         }
 
         private Task<ExportSummaryResult> Export(string folder, bool includeAttachments, IProgress<ExportProgressInfo> progress = null, CancellationToken cancellationToken = default)

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using PstViewer.Application;
 using PstViewer.Domain;
 using PstViewer.Infrastructure.Pst;
-using PstViewer.Infrastructure.Reporting;
 using PstViewer.Infrastructure.Storage;
 using Xunit;
 
@@ -17,24 +16,11 @@ namespace PstViewer.Tests
     /// PST jobs through CaseWorkspaceService and WorkerPstReader as App composes them, on the
     /// sample files in ../shared/testdata.
     /// </summary>
-    public sealed class PstIndexingTests : IDisposable
+    public sealed class PstIndexingTests : WorkspaceTestBase
     {
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "pstviewer-pst-" + Guid.NewGuid().ToString("N"));
-        private readonly SerilogDiagnosticLogger _logger;
-        private readonly CaseWorkspaceService _service;
-
         public PstIndexingTests()
         {
-            _logger = new SerilogDiagnosticLogger(Path.Combine(_root, "logs"));
-            _service = new CaseWorkspaceService(new CaseFileStore(), new SqliteCaseRepositoryFactory(_logger), new WorkerPstReader(_logger, AppContext.BaseDirectory), new CaseReportService(), _logger);
             _service.CreateCase(new NewCaseRequest { Name = "PST case", OutputBaseFolder = _root });
-        }
-
-        public void Dispose()
-        {
-            _service.Dispose();
-            _logger.Dispose();
-            Directory.Delete(_root, true);
         }
 
         internal static string Sample(string name)

@@ -5,33 +5,12 @@ using System.Threading;
 using System.Threading.Tasks;
 using PstViewer.Application;
 using PstViewer.Domain;
-using PstViewer.Infrastructure.Pst;
-using PstViewer.Infrastructure.Reporting;
-using PstViewer.Infrastructure.Storage;
 using Xunit;
 
 namespace PstViewer.Tests
 {
-    public sealed class PstSplitTests : IDisposable
+    public sealed class PstSplitTests : WorkspaceTestBase
     {
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "pstviewer-split-test-" + Guid.NewGuid().ToString("N"));
-        private readonly SerilogDiagnosticLogger _logger;
-        private readonly CaseWorkspaceService _service;
-
-        public PstSplitTests()
-        {
-            _logger = new SerilogDiagnosticLogger(Path.Combine(_root, "logs"));
-            var reader = new WorkerPstReader(_logger, AppContext.BaseDirectory);
-            _service = new CaseWorkspaceService(new CaseFileStore(), new SqliteCaseRepositoryFactory(_logger), reader, new CaseReportService(), _logger, new PstSplitService(reader, _logger));
-        }
-
-        public void Dispose()
-        {
-            _service.Dispose();
-            _logger.Dispose();
-            Directory.Delete(_root, true);
-        }
-
         private Task<PstSplitResult> Split(long maximum, IProgress<IndexProgress> progress = null, CancellationToken cancellationToken = default)
         {
             return _service.SplitPstAsync(new PstSplitRequest { SourcePath = PstIndexingTests.Sample("dist-list.pst"), OutputFolder = Path.Combine(_root, "parts" + maximum), MaxPartSizeBytes = maximum }, progress, null, cancellationToken);
