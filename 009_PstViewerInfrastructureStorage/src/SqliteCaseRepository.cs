@@ -47,11 +47,13 @@ CREATE TABLE IF NOT EXISTS audit_events (id INTEGER PRIMARY KEY AUTOINCREMENT, t
         private readonly object _gate = new object();
         private readonly IDiagnosticLogger _logger;
         private readonly SqliteConnection _connection;
+        private readonly string _caseRoot;
         private SqliteTransaction _transaction;
 
         public SqliteCaseRepository(string databasePath, IDiagnosticLogger logger)
         {
             DatabasePath = databasePath;
+            _caseRoot = Path.GetDirectoryName(Path.GetFullPath(databasePath));
             _logger = logger;
             _connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = databasePath, Pooling = false }.ToString());
         }
@@ -126,11 +128,11 @@ CREATE TABLE IF NOT EXISTS audit_events (id INTEGER PRIMARY KEY AUTOINCREMENT, t
                     long id = (long)Scalar("INSERT INTO messages (source_id, folder_key, folder_path, entry_id, category, item_class, subject, from_name, from_address, to_line, cc_line, sent_utc, received_utc, body_text, body_text_path, body_html_path, attachment_count, size_bytes) VALUES ($source, $folder, $path, $entry, $category, $class, $subject, $fromName, $fromAddress, $to, $cc, $sent, $received, $body, $bodyPath, $htmlPath, $attachments, $size) RETURNING id",
                         ("$source", m.SourceId), ("$folder", m.FolderKey), ("$path", m.FolderPath), ("$entry", m.EntryId), ("$category", m.Category), ("$class", m.ItemClass), ("$subject", m.Subject),
                         ("$fromName", m.FromName), ("$fromAddress", m.FromAddress), ("$to", m.ToLine), ("$cc", m.CcLine), ("$sent", Utc(m.SentUtc)), ("$received", Utc(m.ReceivedUtc)),
-                        ("$body", m.BodyText), ("$bodyPath", m.BodyTextPath), ("$htmlPath", m.BodyHtmlPath), ("$attachments", m.Attachments?.Count ?? 0), ("$size", m.SizeBytes));
+                        ("$body", m.BodyText), ("$bodyPath", Stored(m.BodyTextPath)), ("$htmlPath", Stored(m.BodyHtmlPath)), ("$attachments", m.Attachments?.Count ?? 0), ("$size", m.SizeBytes));
                     foreach (var r in m.Recipients ?? new List<RecipientDto>())
                         Execute("INSERT INTO recipients VALUES ($id, $type, $name, $address)", ("$id", id), ("$type", r.RecipientType), ("$name", r.DisplayName), ("$address", r.EmailAddress));
                     foreach (var a in m.Attachments ?? new List<AttachmentDto>())
-                        Execute("INSERT INTO attachments (message_id, file_name, size_bytes, sha256, stored_path) VALUES ($id, $name, $size, $sha, $path)", ("$id", id), ("$name", a.FileName), ("$size", a.SizeBytes), ("$sha", a.Sha256), ("$path", a.StoredPath));
+                        Execute("INSERT INTO attachments (message_id, file_name, size_bytes, sha256, stored_path) VALUES ($id, $name, $size, $sha, $path)", ("$id", id), ("$name", a.FileName), ("$size", a.SizeBytes), ("$sha", a.Sha256), ("$path", Stored(a.StoredPath)));
                     if (FullTextSearchAvailable)
                     {
                         string body = m.BodyText ?? (!string.IsNullOrWhiteSpace(m.BodyTextPath) && File.Exists(m.BodyTextPath) ? File.ReadAllText(m.BodyTextPath) : null);
@@ -197,7 +199,7 @@ CREATE TABLE IF NOT EXISTS audit_events (id INTEGER PRIMARY KEY AUTOINCREMENT, t
         {
             return Query("SELECT a.id, a.message_id, a.file_name, a.size_bytes, a.sha256, a.stored_path, m.subject FROM attachments a LEFT JOIN messages m ON m.id = a.message_id WHERE $id IS NULL OR a.message_id = $id ORDER BY a.id", r => new AttachmentRecord
             {
-                Id = r.GetInt64(0), MessageId = r.GetInt64(1), FileName = Text(r, 2), SizeBytes = r.GetInt64(3), Sha256 = Text(r, 4), StoredPath = Text(r, 5), ParentSubject = Text(r, 6)
+                Id = r.GetInt64(0), MessageId = r.GetInt64(1), FileName = Text(r, 2), SizeBytes = r.GetInt64(3), Sha256 = Text(r, 4), StoredPath = Resolved(Text(r, 5)), ParentSubject = Text(r, 6)
             }, ("$id", messageId));
         }
 
@@ -274,13 +276,13 @@ CREATE TABLE IF NOT EXISTS audit_events (id INTEGER PRIMARY KEY AUTOINCREMENT, t
             lock (_gate) _connection.Dispose();
         }
 
-        private static MessageRecord ReadMessage(SqliteDataReader r)
+        private MessageRecord ReadMessage(SqliteDataReader r)
         {
             return new MessageRecord
             {
                 Id = r.GetInt64(0), SourceId = Text(r, 1), FolderKey = Text(r, 2), FolderPath = Text(r, 3), Category = Text(r, 4), ItemClass = Text(r, 5), Subject = Text(r, 6),
                 FromName = Text(r, 7), FromAddress = Text(r, 8), ToLine = Text(r, 9), CcLine = Text(r, 10), SentUtc = Date(r, 11), ReceivedUtc = Date(r, 12), BodyText = Text(r, 13),
-                BodyTextPath = Text(r, 14), BodyHtmlPath = Text(r, 15), AttachmentCount = r.GetInt32(16), SizeBytes = r.GetInt64(17), ReviewState = (ReviewState)r.GetInt32(18),
+                BodyTextPath = Resolved(Text(r, 14)), BodyHtmlPath = Resolved(Text(r, 15)), AttachmentCount = r.GetInt32(16), SizeBytes = r.GetInt64(17), ReviewState = (ReviewState)r.GetInt32(18),
                 IsBookmarked = r.GetInt64(19) != 0, Tags = Text(r, 20), Notes = Text(r, 21)
             };
         }
@@ -336,6 +338,17 @@ CREATE TABLE IF NOT EXISTS audit_events (id INTEGER PRIMARY KEY AUTOINCREMENT, t
                 }
             }
         }
+
+        /// <summary>
+        /// Files under the case folder are stored relative to it, so a moved case still finds its
+        /// bodies and attachments.
+        /// </summary>
+        private string Stored(string path)
+        {
+            return !string.IsNullOrEmpty(path) && path.StartsWith(_caseRoot + Path.DirectorySeparatorChar, StringComparison.Ordinal) ? Path.GetRelativePath(_caseRoot, path) : path;
+        }
+
+        private string Resolved(string path) { return path == null ? null : Path.Combine(_caseRoot, path); }
 
         private static string Text(SqliteDataReader r, int index) { return r.IsDBNull(index) ? null : r.GetString(index); }
         private static DateTime? Date(SqliteDataReader r, int index) { return r.IsDBNull(index) ? (DateTime?)null : DateTime.Parse(r.GetString(index), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal); }

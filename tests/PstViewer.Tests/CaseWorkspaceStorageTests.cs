@@ -54,7 +54,6 @@ namespace PstViewer.Tests
             _service.CloseCase();
             string newRoot = Path.Combine(_root, "moved");
             Directory.Move(oldRoot, newRoot);
-            File.Delete(Path.Combine(newRoot, "CaseIndex.db"));
 
             var record = _service.OpenCase(newRoot);
 
@@ -62,6 +61,13 @@ namespace PstViewer.Tests
             var source = Assert.Single(_service.GetSources());
             Assert.StartsWith(newRoot, source.WorkingPath);
             Assert.True(File.Exists(source.WorkingPath));
+            Assert.StartsWith(newRoot, _service.GetAttachments().Single().StoredPath);
+            Assert.True(File.Exists(_service.GetAttachments().Single().StoredPath));
+
+            _service.CloseCase();
+            File.Delete(Path.Combine(newRoot, "CaseIndex.db"));
+            _service.OpenCase(newRoot);
+            Assert.Single(_service.GetSources());
             Assert.True(_service.HasMissingSourceIndexes());
         }
 
