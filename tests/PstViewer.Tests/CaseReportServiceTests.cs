@@ -71,6 +71,13 @@ namespace PstViewer.Tests
             // 2,300 characters stay under the HTML limit of 20,000, so the whole body is kept.
             Assert.Contains("TAILMARKER", html);
             Assert.DoesNotContain("Body text truncated", html);
+
+            var data = SampleData();
+            data.SelectedMessages = new[] { new MessageRecord { Subject = "Huge", BodyText = new string('x', 20000) + "TAILMARKER" } };
+            _service.GenerateHtml(path, data);
+            html = File.ReadAllText(path);
+            Assert.Contains("[Body text truncated in this report; the complete message remains in the case index.]", html);
+            Assert.DoesNotContain("TAILMARKER", html);
         }
 
         [Fact]
