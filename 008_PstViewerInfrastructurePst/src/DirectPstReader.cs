@@ -101,7 +101,7 @@ namespace PstViewer.Infrastructure.Pst
         /// <summary>
         /// Maps the item's message class to the category the screens filter on.
         /// </summary>
-        internal static string CategoryOf(string itemClass)
+        private static string CategoryOf(string itemClass)
         {
             string value = itemClass ?? string.Empty;
             bool Is(string prefix) => value.Equals(prefix, StringComparison.OrdinalIgnoreCase) || value.StartsWith(prefix + ".", StringComparison.OrdinalIgnoreCase);

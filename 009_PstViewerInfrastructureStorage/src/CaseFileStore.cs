@@ -17,7 +17,7 @@ namespace PstViewer.Infrastructure.Storage
     /// </summary>
     public sealed class CaseFileStore : ICaseFileStore
     {
-        public const string ManifestFileName = "CaseManifest.json";
+        private const string ManifestFileName = "CaseManifest.json";
         private const string SourceManifestFileName = "SourceManifest.json";
         private const string AuditFileName = "AuditLog.jsonl";
         private static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions { WriteIndented = true };
