@@ -215,6 +215,8 @@ namespace PstViewer.ViewModels
                 message.IsBookmarked = IsBookmarked;
                 message.Tags = Tags;
                 message.Notes = Notes;
+                Messages[Messages.IndexOf(message)] = message;
+                SelectedMessage = message;
                 StatusText = "Review saved for \"" + message.Subject + "\".";
             });
         }

@@ -41,7 +41,7 @@ namespace PstViewer.ViewModels
         public ObservableCollection<string> RecentCases { get; }
         public string LicenseStatus { get { return _license.StatusText; } }
 
-        public void SetNavSection(string section) { CurrentSection = section; }
+        public void SetNavSection(string section) { CurrentSection = section; RefreshRecentCases(); }
 
         public void AddPstPaths(IEnumerable<string> paths)
         {
