@@ -62,7 +62,6 @@ namespace PstViewer.ViewModels
             _pendingPstPaths.Clear();
             _logger.Info("PST_BATCH_STARTED", "StartProcessing", paths.Count + " PST file(s) queued for processing.");
             await Viewer.ProcessPstFilesAsync(paths);
-            RefreshRecentCases();
             if (Viewer.HasOpenCase)
                 SetNavSection("Explorer");
         }
@@ -85,7 +84,6 @@ namespace PstViewer.ViewModels
         private async Task OpenRecentCase(string casePath)
         {
             await Viewer.OpenCaseExternalAsync(casePath);
-            RefreshRecentCases();
             if (Viewer.HasOpenCase)
                 SetNavSection("Explorer");
         }
