@@ -338,9 +338,11 @@ namespace PstViewer.Infrastructure.Reporting
         private static string H(string value) { return WebUtility.HtmlEncode(value ?? string.Empty).Replace("\r\n", "<br>").Replace("\n", "<br>"); }
         /// <summary>
         /// Every field is quoted and inner quotes are doubled, so commas, quotes and line breaks in
-        /// a value stay inside one CSV field. Null becomes an empty quoted field.
+        /// a value stay inside one CSV field. Null becomes an empty quoted field. A value that
+        /// starts with =, +, -, @, a tab or a carriage return gets a leading apostrophe, so a
+        /// spreadsheet shows it as text instead of evaluating it as a formula.
         /// </summary>
-        internal static string Csv(string value) { return "\"" + (value ?? string.Empty).Replace("\"", "\"\"") + "\""; }
+        internal static string Csv(string value) { value = value ?? string.Empty; return "\"" + (value.Length > 0 && "=+-@\t\r".IndexOf(value[0]) >= 0 ? "'" : "") + value.Replace("\"", "\"\"") + "\""; }
 
         private static ExportResult AtomicExport(string outputPath, Action<string> writer)
         {

@@ -81,7 +81,7 @@ namespace PstViewer.Tests
         }
 
         [Fact]
-        public void GenerateCsv_QuotesEveryFieldAndKeepsSpecialCharactersInOneField()
+        public void GenerateCsv_QuotesEveryFieldKeepsSpecialCharactersInOneFieldAndWritesFormulasAsText()
         {
             string path = Path.Combine(_folder, "items.csv");
             var messages = SampleData().SelectedMessages;
@@ -91,6 +91,10 @@ namespace PstViewer.Tests
             Assert.StartsWith("Id,Date,Folder,Category,FromName,FromAddress,To,Cc,Subject", text);
             Assert.Contains("\"finance, urgent\",\"Said \"\"call me\"\"\nlater\"", text);
             Assert.Contains("\n\"3\",\"", text);
+
+            // A value that starts like a formula is written as text.
+            _service.GenerateCsv(path, new[] { new MessageRecord { Subject = "=1+2", FromName = "@team", Notes = "-draft" } });
+            Assert.EndsWith(",\"'@team\",\"\",\"\",\"\",\"'=1+2\",\"0\",\"0\",\"NotReviewed\",\"False\",\"\",\"'-draft\"" + Environment.NewLine, File.ReadAllText(path));
         }
 
         [Fact]
