@@ -71,8 +71,9 @@ namespace PstViewer
                             try
                             {
                                 // Folders are searched recursively, so a large tree can take time
-                                // on the UI thread before processing starts.
-                                var subPsts = Directory.GetFiles(file, "*.pst", SearchOption.AllDirectories);
+                                // on the UI thread before processing starts. Subfolders that
+                                // cannot be read are passed over, and the rest of the tree is kept.
+                                var subPsts = Directory.GetFiles(file, "*.pst", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 });
                                 pstPaths.AddRange(subPsts);
                             }
                             catch (Exception ex)
