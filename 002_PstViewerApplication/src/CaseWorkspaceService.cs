@@ -185,6 +185,7 @@ namespace PstViewer.Application
             {
                 ResetSourceIndex(source, "Cancelled");
                 _fileStore.SaveManifest(CurrentCase);
+                _fileStore.SaveSourceManifest(CurrentCase);
                 Audit("PST_INDEX_CANCELLED", "IndexStore", "Indexing was cancelled at a safe batch boundary.", correlationId, "Warning", true, source.Id);
                 _logger.Warning("PST_PROCESSING_CANCELLED", "Process PST", "Cancelled after " + FormatDuration(processingClock.Elapsed) + ".", correlationId, CurrentCase.Id);
                 throw;
@@ -193,6 +194,7 @@ namespace PstViewer.Application
             {
                 ResetSourceIndex(source, "Failed");
                 _fileStore.SaveManifest(CurrentCase);
+                _fileStore.SaveSourceManifest(CurrentCase);
                 RecordFailure("PST_INDEX_FAILED", "IndexStore", exception, correlationId, source.Id);
                 _logger.Warning("PST_PROCESSING_FAILED", "Process PST", "Indexing failed after " + FormatDuration(processingClock.Elapsed) + ".", correlationId, CurrentCase.Id);
                 (_logger as IStartupDiagnosticLogMaintenance)?.RecordProcessingFailure("PST_INDEX_FAILED", "IndexStore", exception, correlationId, CurrentCase.Id);
