@@ -142,7 +142,7 @@ namespace PstViewer.Application
             Audit("PST_IMPORT_STARTED", "AddAndIndexPst", "Import started for " + Path.GetFileName(pstPath) + ".", correlationId, "Information", true, source.Id);
             _logger.Info("PST_INDEXING_STARTED", "Index PST", "Started local folder and message indexing.", correlationId, CurrentCase.Id);
 
-            var request = new IndexStoreRequest { CaseId = CurrentCase.Id, SourceId = source.Id, WorkingPstPath = source.WorkingPath, CaseRootPath = CurrentCase.RootPath, BatchSize = 25 };
+            var request = new IndexStoreRequest { CaseId = CurrentCase.Id, SourceId = source.Id, WorkingPstPath = source.WorkingPath, CaseRootPath = CurrentCase.RootPath, BatchSize = IndexingDefaults.BatchSize };
             try
             {
                 var indexingClock = Stopwatch.StartNew();
@@ -163,7 +163,7 @@ namespace PstViewer.Application
                     source.MessageCount = result.MessageCount;
                     source.AttachmentCount = result.AttachmentCount;
                 }
-                source.IndexedUtc = result.Success ? DateTime.UtcNow : (DateTime?)null;
+                source.IndexedUtc = result.Success ? DateTime.UtcNow : null;
                 source.IndexStatus = result.Cancelled ? "Cancelled" : result.Success ? "Indexed" : "Failed";
                 _repository.SaveSource(source);
                 CurrentCase.ModifiedUtc = DateTime.UtcNow;
@@ -233,7 +233,7 @@ namespace PstViewer.Application
                     source.IndexStatus = "Indexing";
                     _repository.SaveSource(source);
                     // No pause gate is passed, so a repair can be cancelled but not paused.
-                    var result = await _mailStoreReader.IndexStoreAsync(new IndexStoreRequest { CaseId = CurrentCase.Id, SourceId = source.Id, WorkingPstPath = source.WorkingPath, CaseRootPath = CurrentCase.RootPath, BatchSize = 25 }, folders => Task.Run(() => _repository.InsertFolderBatch(folders), cancellationToken), messages => Task.Run(() => _repository.InsertMessageBatch(messages), cancellationToken), progress, null, cancellationToken).ConfigureAwait(false);
+                    var result = await _mailStoreReader.IndexStoreAsync(new IndexStoreRequest { CaseId = CurrentCase.Id, SourceId = source.Id, WorkingPstPath = source.WorkingPath, CaseRootPath = CurrentCase.RootPath, BatchSize = IndexingDefaults.BatchSize }, folders => Task.Run(() => _repository.InsertFolderBatch(folders), cancellationToken), messages => Task.Run(() => _repository.InsertMessageBatch(messages), cancellationToken), progress, null, cancellationToken).ConfigureAwait(false);
                     // A cancelled result is turned into an OperationCanceledException so callers
                     // see the same outcome as a token cancellation.
                     if (result.Cancelled) { ResetSourceIndex(source, "Cancelled"); throw new OperationCanceledException(result.Message ?? "PST index repair was cancelled.", cancellationToken); }

@@ -40,7 +40,7 @@ namespace PstViewer.Infrastructure.Reporting
         {
             return AtomicExport(outputPath, stagingPath =>
             {
-                // The CSV is written with a byte-order mark, while the HTML at line 39 is written
+                // The CSV is written with a byte-order mark, while GenerateHtml writes the HTML
                 // without one. Spreadsheet tools use the mark to detect UTF-8.
                 using (StreamWriter writer = new StreamWriter(stagingPath, false, new UTF8Encoding(true)))
                 {
@@ -116,8 +116,8 @@ namespace PstViewer.Infrastructure.Reporting
                 AddRow(sourceTable, source.DisplayName, BreakHash(source.OriginalSha256), BreakHash(source.WorkingSha256), source.IndexStatus, source.MessageCount.ToString());
 
             AddHeading(section, "Search / Selection");
-            // The PDF substitutes a placeholder sentence for a blank description. The HTML at line
-            // 243 prints an empty paragraph instead.
+            // The PDF substitutes a placeholder sentence for a blank description. BuildHtml prints
+            // an empty paragraph instead.
             section.AddParagraph(string.IsNullOrWhiteSpace(data?.SearchDescription) ? "No specific search description was supplied." : data.SearchDescription);
 
             AddHeading(section, "Selected Messages");

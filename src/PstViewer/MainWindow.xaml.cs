@@ -73,8 +73,7 @@ namespace PstViewer
                                 // Folders are searched recursively, so a large tree can take time
                                 // on the UI thread before processing starts. Subfolders that
                                 // cannot be read are passed over, and the rest of the tree is kept.
-                                var subPsts = Directory.GetFiles(file, "*.pst", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 });
-                                pstPaths.AddRange(subPsts);
+                                pstPaths.AddRange(Directory.GetFiles(file, "*.pst", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }));
                             }
                             catch (Exception ex)
                             {
@@ -106,9 +105,9 @@ namespace PstViewer
             {
                 if (_exitConfirmed)
                 {
-                    if (DataContext is WizardShellViewModel shellVMFirst)
+                    if (DataContext is WizardShellViewModel shellVM)
                     {
-                        shellVMFirst.Dispose();
+                        shellVM.Dispose();
                     }
                     return;
                 }

@@ -165,8 +165,7 @@ namespace PstViewer.Services
                     // the next time the constructor runs.
                     if (!string.IsNullOrWhiteSpace(directory) && Directory.Exists(directory))
                     {
-                        var normalized = Path.GetFullPath(directory);
-                        _lastSelectedLocation = normalized;
+                        _lastSelectedLocation = Path.GetFullPath(directory);
                         // Saves only on success. Missing or invalid paths are ignored without
                         // writing.
                         Save();
